@@ -9,6 +9,10 @@ namespace DCut.Api
 		Error   = 1,
 		Warning = 2,
 		Info    = 3,
-		Verbose = 4
+		Verbose = 4,
+		Critical = Error,
+		Information = Info,
+		Debug = Verbose,
+		Trace = Verbose
 	}
 }

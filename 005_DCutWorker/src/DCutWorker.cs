@@ -39,7 +39,7 @@ namespace DCutWorker
 					DCut.Api.Log.Instance.LogMessage( DCut.Api.LogLevel.Trace, "No parent process specified." );
 
 				// Load the job out of the file
-				job = DCut.Core.Job.LoadJob( jobPath );
+				job = DCut.Core.Job.ReadFromXML( jobPath );
 
 				// Launch a new thread to perform the action, leaving the current thread to monitor the status of the worker thread
 				ThreadStart workerThreadStart = new ThreadStart( DCutWorker.WorkerThreadMethod );
