@@ -120,6 +120,23 @@ namespace DCut.Core
             return newJob;
         }
 
+        /// <summary>
+        /// Serializes this Job into an XML file, which then is its FilePath.
+        /// </summary>
+        /// <param name="outFile">Path to the Job xml definition file.</param>
+        public void WriteToXML(string outFile)
+        {
+            lock(syncRoot)
+            {
+                using(StreamWriter writer = new StreamWriter(outFile))
+                {
+                    xmlSerializer.Serialize(writer, this);
+                }
+            }
+
+            this.FilePath = outFile;
+        }
+
         private static XmlSerializer xmlSerializer = new XmlSerializer(typeof(Job));
         private static object syncRoot = new object();
     }
