@@ -57,10 +57,16 @@ namespace DCut.Tests
         /// <summary>Runs the worker on the job as the service does; gives its exit code.</summary>
         public static int Run(Job job)
         {
+            string output;
+            return Run(job, out output);
+        }
+
+        public static int Run(Job job, out string output)
+        {
             string jobFile = Path.Combine(Folder, Guid.NewGuid() + ".xml");
             Directory.CreateDirectory(Folder);
             job.WriteToXML(jobFile);
-            return Install.Run(Path.Combine(Install.Dir, "DCutWorker.exe"), "\"" + jobFile + "\"");
+            return Install.Run(Path.Combine(Install.Dir, "DCutWorker.exe"), "\"" + jobFile + "\"", out output);
         }
 
         static void Assert0(int exitCode)

@@ -10,7 +10,7 @@ namespace DCut.Core
         /// <summary>
         /// The class identifier of the stream buffer recording composer.
         /// </summary>
-        public static readonly Guid StreamBufferComposeRecording;
+        public static readonly Guid StreamBufferComposeRecording = new Guid("D682C4BA-A90A-42FE-B9E1-03109849C423");
 
         /// <summary>
         /// Creates a new instance of the <see cref="ClsidConstants"/> class.
