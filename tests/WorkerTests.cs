@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using DCut.Api;
 using Xunit;
 
 namespace DCut.Tests
@@ -21,6 +22,12 @@ namespace DCut.Tests
             string output;
             Assert.Equal(-1, Install.Run(Path.Combine(Install.Dir, "DCutWorker.exe"), "\"" + Guid.NewGuid() + ".xml\"", out output));
             Assert.Contains("FileNotFoundException", output);
+        }
+
+        [Fact]
+        public void ServiceIsNotSeenRunningWhenItIsNot()
+        {
+            Assert.False(ServiceProxy.IsLocalDcutServiceRunning());
         }
     }
 }
