@@ -29,11 +29,15 @@ namespace DCut.Tests
             File.WriteAllText(small, File.ReadAllText(Media.Unix(Media.DefaultProfile)).Replace("bitrate=\"500000\"", "bitrate=\"20000\""));
             string destination = Install.Dir + "\\Unedited\\profiles.wmv";
 
-            Assert.Equal(0, Media.Run(Media.Job(source, destination, true, new[] { Media.DefaultProfile, small })));
+            Job job = Media.Job(source, destination, true, new[] { Media.DefaultProfile, small });
+            job.DeleteSourceFile = true;
+
+            Assert.Equal(0, Media.Run(job));
 
             FileInfo large = new FileInfo(Install.Dir + "/Unedited/profiles_DCutDefault.wmv");
             Assert.True(large.Length > new FileInfo(Install.Dir + "/Unedited/profiles_Small.wmv").Length);
             Assert.False(File.Exists(Media.Unix(destination)));
+            Assert.False(File.Exists(Media.Unix(source)));
         }
 
         [Fact]

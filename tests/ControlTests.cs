@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using DCut.Control;
 using Xunit;
@@ -11,28 +10,22 @@ namespace DCut.Tests
     {
         private readonly string recordings = Install.Dir + "/Recorded TV";
 
-        private static List<string> Files(DCutControl control, bool wmvFiles)
-        {
-            control.LoadFileList(wmvFiles);
-            List<string> files = new List<string>();
-            for (int i = 0; i < control.GetFileCount(); i++) files.Add(control.GetFile(i));
-            return files;
-        }
-
         [Fact]
-        public void FileListsGiveTheRecordingsOfEachKindWithTheirProperties()
+        public void ExampleListsTheRecordingsOfEachKindWithTheirProperties()
         {
             string dvrms = Media.Make(recordings, "page.dvr-ms", 2, "Page");
             string wmv = Media.Make(recordings, "page.wmv", 2, "Page Wmv");
-            DCutControl control = new DCutControl();
+            string dvrmsList, wmvList;
 
-            Assert.Contains(dvrms, Files(control, false));
-            Assert.Contains("Title", control.GetFilePropertyNames(dvrms));
-            Assert.Equal("Page", control.GetFileProperty(dvrms, "Title"));
-            List<string> wmvFiles = Files(control, true);
-            Assert.Contains(wmv, wmvFiles);
-            Assert.DoesNotContain(dvrms, wmvFiles);
-            control.Dispose();
+            Assert.Equal(0, Install.Run(Path.Combine(Install.Dir, "DCutExample.exe"), "dvr-ms", out dvrmsList));
+            Assert.Equal(0, Install.Run(Path.Combine(Install.Dir, "DCutExample.exe"), "wmv", out wmvList));
+
+            Assert.Contains(dvrms + "\n    Duration: 2", dvrmsList);
+            Assert.Contains("    Title: Page\n", dvrmsList);
+            Assert.DoesNotContain(wmv, dvrmsList);
+            Assert.Contains(wmv, wmvList);
+            Assert.Contains("    Title: Page Wmv\n", wmvList);
+            Assert.DoesNotContain(dvrms, wmvList);
         }
 
         [Fact]

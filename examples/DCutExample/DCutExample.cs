@@ -6,8 +6,8 @@ namespace DCutExample
 	/// <summary>
 	/// Does the Media Center page's part with DCutControl: lists the recordings of one kind with
 	/// their properties, and queues one of them with the segments to keep.
-	/// Arguments: wmv|dvr-ms, the name of the file to queue, true|false to compress it, then the
-	/// start and end in seconds of each segment.
+	/// Arguments: wmv|dvr-ms, then, to queue one, the name of the file, true|false to compress
+	/// it, and the start and end in seconds of each segment.
 	/// </summary>
 	internal class DCutExample
 	{
@@ -26,9 +26,12 @@ namespace DCutExample
 					foreach( string name in control.GetFilePropertyNames( file ) )
 						Console.WriteLine( "    {0}: {1}", name, control.GetFileProperty( file, name ) );
 
-					if( file.EndsWith( "\\" + args[1] ) )
+					if( args.Length > 1 && file.EndsWith( "\\" + args[1] ) )
 						chosenFile = file;
 				}
+
+				if( args.Length < 2 )
+					return 0;
 
 				control.ClearSegments();
 				for( int i = 3; i + 1 < args.Length; i += 2 )
