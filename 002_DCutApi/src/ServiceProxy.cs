@@ -7,7 +7,7 @@ namespace DCut.Api
 	public class ServiceProxy
 	{
 		private const string RemotableInterfaceUri = "RemotableInterfaceUri";
-		private const string DefaultRemotableInterfaceUri = "http://localhost:6741/DCut.rem";
+		public const string DefaultRemotableInterfaceUri = "http://localhost:6741/DCut.rem";
 
 		private ServiceProxy()
 		{

@@ -11,8 +11,6 @@ namespace DCutService
 {
 	internal class DCutService
 	{
-		private const string DefaultRemotableInterfaceUri = "http://localhost:6741/DCut.rem";
-
 		static int Main( string[] args )
 		{
 			try
@@ -20,7 +18,7 @@ namespace DCutService
 				DCut.Api.Log.Instance.LogMessage( DCut.Api.LogLevel.Trace, "DCutService started..." );
 
 				// Serve at the address the clients' ServiceProxy uses
-				string uri = DefaultRemotableInterfaceUri;
+				string uri = DCut.Api.ServiceProxy.DefaultRemotableInterfaceUri;
 				if( ConfigurationSettings.AppSettings[DCut.Core.ConfigurationManager.RemotableInterfaceUriKey] != null )
 					uri = ConfigurationSettings.AppSettings[DCut.Core.ConfigurationManager.RemotableInterfaceUriKey];
 				Uri address = new Uri( uri );
