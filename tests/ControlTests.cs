@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using DCut.Control;
 using Xunit;
 
@@ -15,11 +16,21 @@ namespace DCut.Tests
         {
             string dvrms = Media.Make(recordings, "page.dvr-ms", 2, "Page");
             string wmv = Media.Make(recordings, "page.wmv", 2, "Page Wmv");
+            File.WriteAllText(recordings + "/bad.dvr-ms", "not media");
             string dvrmsList, wmvList;
 
-            Assert.Equal(0, Install.Run(Path.Combine(Install.Dir, "DCutExample.exe"), "dvr-ms", out dvrmsList));
+            try
+            {
+                Assert.Equal(0, Install.Run(Path.Combine(Install.Dir, "DCutExample.exe"), "dvr-ms", out dvrmsList));
+            }
+            finally
+            {
+                File.Delete(recordings + "/bad.dvr-ms");
+            }
             Assert.Equal(0, Install.Run(Path.Combine(Install.Dir, "DCutExample.exe"), "wmv", out wmvList));
 
+            Assert.Contains("\n    Unable to load properties for specified file\nParameter name: " + recordings + "\\bad.dvr-ms\n", dvrmsList);
+            Assert.Equal(Directory.GetFiles(recordings, "*.dvr-ms").Length + 1, dvrmsList.Split('\n').Count(line => line.StartsWith(recordings)));
             Assert.Contains(dvrms + "\n    Duration: 2", dvrmsList);
             Assert.Contains("    Title: Page\n", dvrmsList);
             Assert.DoesNotContain(wmv, dvrmsList);

@@ -23,8 +23,15 @@ namespace DCutExample
 				{
 					string file = control.GetFile( i );
 					Console.WriteLine( file );
-					foreach( string name in control.GetFilePropertyNames( file ) )
-						Console.WriteLine( "    {0}: {1}", name, control.GetFileProperty( file, name ) );
+					try
+					{
+						foreach( string name in control.GetFilePropertyNames( file ) )
+							Console.WriteLine( "    {0}: {1}", name, control.GetFileProperty( file, name ) );
+					}
+					catch( Exception )
+					{
+						Console.WriteLine( "    {0}", control.GetLastError() );
+					}
 
 					if( args.Length > 1 && file.EndsWith( "\\" + args[1] ) )
 						chosenFile = file;
@@ -34,8 +41,16 @@ namespace DCutExample
 					return 0;
 
 				control.ClearSegments();
-				for( int i = 3; i + 1 < args.Length; i += 2 )
-					control.AddSegment( Single.Parse( args[i], CultureInfo.InvariantCulture ), Single.Parse( args[i + 1], CultureInfo.InvariantCulture ) );
+				try
+				{
+					for( int i = 3; i + 1 < args.Length; i += 2 )
+						control.AddSegment( Single.Parse( args[i], CultureInfo.InvariantCulture ), Single.Parse( args[i + 1], CultureInfo.InvariantCulture ) );
+				}
+				catch( ArgumentException )
+				{
+					Console.WriteLine( "AddSegment failed: {0}", control.GetLastError() );
+					return -1;
+				}
 
 				if( !control.QueueFile( chosenFile, Boolean.Parse( args[2] ) ) )
 				{
