@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using DCut.Api;
 using DCut.Control;
 using Xunit;
 
@@ -53,6 +54,22 @@ namespace DCut.Tests
             Assert.True(ServiceFixture.WaitFor(() => File.Exists(edited)));
             Assert.Contains("codec_name=wmv2", Media.Probe(edited));
             Assert.InRange(Media.Duration(edited), 3.5, 4.5);
+
+            string source = Media.Make(recordings, "inplace.wmv", 8, "In Place");
+            IDCut service = ServiceProxy.GetService();
+            Configuration original = service.GetConfiguration(), changed = service.GetConfiguration();
+            changed.EditedFileDestinationPath = recordings;
+            service.SetConfiguration(changed);
+            try
+            {
+                Assert.Equal(0, Install.Run(Path.Combine(Install.Dir, "DCutExample.exe"), "wmv inplace.wmv false 1 3 4 6"));
+                Assert.True(ServiceFixture.WaitFor(() => Media.Duration(source) > 3.5 && Media.Duration(source) < 4.5));
+            }
+            finally
+            {
+                service.SetConfiguration(original);
+                File.Delete(Media.Unix(source));
+            }
         }
 
         [Fact]

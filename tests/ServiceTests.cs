@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using DCut.Api;
+using Microsoft.Win32;
 using Xunit;
 
 namespace DCut.Tests
@@ -80,6 +81,20 @@ namespace DCut.Tests
             finally
             {
                 service.SetConfiguration(original);
+            }
+
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\Dcut", true))
+            {
+                key.DeleteValue("TraceLevel");
+                try
+                {
+                    Assert.Equal(0u, DCut.Core.ConfigurationManager.Instance.GetConfiguration().TraceLevel);
+                    Assert.Equal(0u, DCut.Api.ConfigurationManager.Instance.GetConfiguration().TraceLevel);
+                }
+                finally
+                {
+                    key.SetValue("TraceLevel", 0);
+                }
             }
         }
 

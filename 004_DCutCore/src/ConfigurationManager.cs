@@ -97,22 +97,22 @@ namespace DCut.Core
             }
 
             string[] profiles;
-            // A missing DCut key leaves key null and the first GetValue throws
-            // NullReferenceException; the int casts below also throw if a value is absent or was
-            // not stored as a DWORD.
+            // A missing DCut key throws, as the Media Center key does; an absent numeric value
+            // reads as 0, and the int casts below throw only if a value was not stored as a DWORD.
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ConfigurationManager.DCutRegistryLocation))
             {
+                if (key == null) throw new InvalidOperationException("Could not open or find DCut Registry Key");
                 config.EditedFileDestinationPath = (string)key.GetValue(ConfigurationManager.CutFileDestinationPathKey);
                 config.UneditedFileDestinationPath = (string)key.GetValue(ConfigurationManager.UncutFileDestinationPathKey);
                 config.DvrmsSourceFilePath = (string)key.GetValue(ConfigurationManager.DvrmsSourcePathKey);
                 config.WmvSourceFilePath = (string)key.GetValue(ConfigurationManager.WmvSourcePathKey);
-                config.ShouldDeleteSourceFile = (int)key.GetValue(ConfigurationManager.DeleteSourceFileKey) == 1;
-                config.ShouldDeleteSegmentFile = (int)key.GetValue(ConfigurationManager.DeleteSegmentFileKey) == 1;
-                config.CompatabilityMode = (int)key.GetValue(ConfigurationManager.CompatabilityModeKey) == 1;
+                config.ShouldDeleteSourceFile = (int)key.GetValue(ConfigurationManager.DeleteSourceFileKey, 0) == 1;
+                config.ShouldDeleteSegmentFile = (int)key.GetValue(ConfigurationManager.DeleteSegmentFileKey, 0) == 1;
+                config.CompatabilityMode = (int)key.GetValue(ConfigurationManager.CompatabilityModeKey, 0) == 1;
                 // DWORDs come back boxed as int, so they are unboxed to int before the cast to
                 // uint; a direct (uint) unbox would throw InvalidCastException.
-                config.TraceLevel = (uint)(int)key.GetValue(ConfigurationManager.TraceLevelKey);                
-                config.LinkSourceAndDestinationFiles = (int)key.GetValue(ConfigurationManager.LinkSourceAndDestinationFilesKey) == 1;                
+                config.TraceLevel = (uint)(int)key.GetValue(ConfigurationManager.TraceLevelKey, 0);                
+                config.LinkSourceAndDestinationFiles = (int)key.GetValue(ConfigurationManager.LinkSourceAndDestinationFilesKey, 0) == 1;                
                 config.TemporaryFilePath = (string)key.GetValue(ConfigurationManager.TemporaryFilePathKey);
                 profiles = (string[])key.GetValue(ConfigurationManager.DefaultProfilesKey);
             }
@@ -147,9 +147,8 @@ namespace DCut.Core
                 else profiles[i] = config.DefaultProfiles[i];
             }
 
-            // Opened writable, which needs write access to HKLM; a missing key makes key null here
-            // as well.
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ConfigurationManager.DCutRegistryLocation, true))
+            // Opened writable, which needs write access to HKLM; a missing key is created.
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(ConfigurationManager.DCutRegistryLocation))
             {
                 key.SetValue(ConfigurationManager.CutFileDestinationPathKey, config.EditedFileDestinationPath);
                 key.SetValue(ConfigurationManager.UncutFileDestinationPathKey, config.UneditedFileDestinationPath);

@@ -67,15 +67,18 @@ namespace DCut.Api {
 			}
 
             using (RegistryKey dCutRegKey = Registry.LocalMachine.OpenSubKey(DCutRegistryLocation)) {
+                if (dCutRegKey == null)
+                    throw new InvalidOperationException("Could not open or find DCut Registry Key");
+
                 config.EditedFileDestinationPath = (string) dCutRegKey.GetValue(CutFileDestinationPathKey);
                 config.UneditedFileDestinationPath = (string) dCutRegKey.GetValue(UncutFileDestinationPathKey);
                 config.DvrmsSourceFilePath = (string) dCutRegKey.GetValue(DvrmsSourcePathKey);
                 config.WmvSourceFilePath = (string) dCutRegKey.GetValue(WmvSourcePathKey);
-                config.ShouldDeleteSourceFile = (1 == (int) dCutRegKey.GetValue(DeleteSourceFileKey));
-                config.ShouldDeleteSegmentFile = (1 == (int) dCutRegKey.GetValue(DeleteSegmentFileKey));
-                config.CompatabilityMode = (1 == (int) dCutRegKey.GetValue(CompatabilityModeKey));
-                config.TraceLevel = (uint) (Int32) dCutRegKey.GetValue(TraceLevelKey);
-                config.LinkSourceAndDestinationFiles = (1 == (Int32) dCutRegKey.GetValue(LinkSourceAndDestinationFilesKey));
+                config.ShouldDeleteSourceFile = (1 == (int) dCutRegKey.GetValue(DeleteSourceFileKey, 0));
+                config.ShouldDeleteSegmentFile = (1 == (int) dCutRegKey.GetValue(DeleteSegmentFileKey, 0));
+                config.CompatabilityMode = (1 == (int) dCutRegKey.GetValue(CompatabilityModeKey, 0));
+                config.TraceLevel = (uint) (Int32) dCutRegKey.GetValue(TraceLevelKey, 0);
+                config.LinkSourceAndDestinationFiles = (1 == (Int32) dCutRegKey.GetValue(LinkSourceAndDestinationFilesKey, 0));
                 config.TemporaryFilePath = (string) dCutRegKey.GetValue(TemporaryFilePathKey);
 
                 // get profiles and make any path relative to the installpath directory

@@ -149,8 +149,8 @@ namespace DCut.Control {
 					DCut.Api.Log.Instance.LogMessage(DCut.Api.LogLevel.Debug, "Checking for existing destination file." );
 
 					//If there is an entry in the "File already exists" dialog box, we can't stop the thread, so just delete any existing file
-					//to avoid overwrite issues...
-					if ( System.IO.File.Exists( destinationPath) )
+					//to avoid overwrite issues... unless the destination is the source itself, which the job replaces
+					if ( System.IO.File.Exists( destinationPath) && String.Compare( Path.GetFullPath( destinationPath ), Path.GetFullPath( filePath ), true ) != 0 )
 						System.IO.File.Delete( destinationPath );
 
 					DCut.Api.Log.Instance.LogMessage(DCut.Api.LogLevel.Debug, "Getting Remotable Object." );
