@@ -361,13 +361,13 @@ namespace DCutWorker
 				}
 				catch( Exception e )
 				{
-					// Rethrow the error for processing, but log it here first.  This is the only place we will have the real exception, otelse only
+					// Hand the error on for processing, but log it here first.  This is the only place we will have the real exception, otelse only
 					// the Worker process itself will see it, which ain't really the right place for it
 					DCut.Api.Log.Instance.LogMessage( DCut.Api.LogLevel.Error, "Error encountered in DCutWorker processing job {0}: {1}", job.JobID, e );
 					// This lets the monitoring thread in Main see the failure, since an exception
-					// on this thread does not reach Main's catch.
+					// on this thread does not reach Main's catch, and a rethrow would end the process.
 					workerThreadException = e;
-					throw;
+					return;
 				}
 			}
 			finally
