@@ -19,6 +19,18 @@ namespace DCut.Tests
 
             Assert.Contains("codec_name=wmv2", Media.Probe(destination));
             Assert.InRange(Media.Duration(destination), 5, 7);
+
+            DvrmsCompressor compressor = new DvrmsCompressor();
+            compressor.SetSourceFile(source);
+            compressor.SetDestFile(Media.Folder + "\\again.wmv");
+            compressor.SetProfileFile(Media.DefaultProfile);
+            compressor.Start();
+            compressor.Stop();
+            Assert.False(compressor.IsRunning);
+            compressor.Start();
+            while (compressor.IsRunning) System.Threading.Thread.Sleep(200);
+            compressor.Stop();
+            Assert.InRange(Media.Duration(Media.Folder + "/again.wmv"), 5, 7);
         }
 
         [Fact]
@@ -48,6 +60,9 @@ namespace DCut.Tests
 
             Assert.Equal(0, Media.Run(Media.Job(source, destination, true, new[] { Media.Folder + "/missing.prx", Media.DefaultProfile })));
 
+            Assert.Contains("codec_name=wmv2", Media.Probe(destination));
+            File.Delete(Media.Unix(destination));
+            Assert.Equal(0, Media.Run(Media.Job(source, destination, true, null)));
             Assert.Contains("codec_name=wmv2", Media.Probe(destination));
         }
 

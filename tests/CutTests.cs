@@ -35,6 +35,17 @@ namespace DCut.Tests
 
             Assert.InRange(Media.Duration(destination), 6.5, 7.5);
             Assert.False(File.Exists(Install.Dir + "/Edited/wmvcut.segments"));
+
+            File.Move(Media.Unix(source), Install.Dir + "/relative.wmv");
+            try
+            {
+                Assert.Equal(0, Media.Run(Media.Job("relative.wmv", destination, false, new[] { Media.DefaultProfile }, new Segment(2, 4))));
+            }
+            finally
+            {
+                File.Delete(Install.Dir + "/relative.wmv");
+            }
+            Assert.InRange(Media.Duration(destination), 1.5, 2.5);
         }
 
         [Theory]

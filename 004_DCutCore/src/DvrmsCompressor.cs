@@ -15,8 +15,7 @@ namespace DCut.Core
         #region Fields
         private bool compatabilityMode;
         /// <summary>
-        /// One COM converter per instance; Stop disposes it, and the shown code never recreates it,
-        /// so the same instance is reused by the next Start.
+        /// One COM converter at a time; Stop disposes it and creates a fresh one for the next Start.
         /// </summary>
         private ICDvr2WMV compressor = new CCDvr2WMVClass();
         
@@ -196,9 +195,11 @@ namespace DCut.Core
         /// </summary>
         public void Stop()
         {
-            // Dispose runs straight after StopConversion.
+            // Dispose runs straight after StopConversion; the fresh converter reports no conversion.
             compressor.StopConversion();
             compressor.Dispose();
+            compressor = new CCDvr2WMVClass();
+            isRunning = false;
         }
 
         private void Initialize()

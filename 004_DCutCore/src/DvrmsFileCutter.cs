@@ -152,8 +152,8 @@ namespace DCut.Core
         /// </summary>
         public void Start()
         {
-            this.Initialize();
             this.ValidateSettings();
+            this.Initialize();
 
             ThreadStart threadStart = new ThreadStart(this.EditFilesWorkerThreadProc);
             mainWorkerThread = new Thread(threadStart);
@@ -162,9 +162,9 @@ namespace DCut.Core
 
         public void Stop()
         {
-            // Abort ends the worker without closing the composer it holds; the error check below
-            // still reports any failure recorded before the abort.
-            if (mainWorkerThread.IsAlive) mainWorkerThread.Abort();
+            // Abort ends the worker, whose catch closes the composer it holds; the error check below
+            // still reports any failure recorded before the abort, but not the abort itself.
+            if (mainWorkerThread.IsAlive) { mainWorkerThread.Abort(); mainWorkerThread.Join(); }
             if (appendException != null)
             {
                 throw new ApplicationException("An error occurred while editing a DVR-MS File", this.appendException);
@@ -185,8 +185,7 @@ namespace DCut.Core
         }
         
         /// <summary>
-        /// The segments null check comes after Initialize has already looped over segments, so a
-        /// missing array throws NullReferenceException there first.
+        /// Runs before Initialize loops over the segments, so a missing array is reported here.
         /// </summary>
         private void ValidateSettings()
         {
@@ -218,9 +217,8 @@ namespace DCut.Core
                     // Create a new composer object for the current segment
                     composerObj = (IStreamBufferRecComp)Activator.CreateInstance(type);
                     // Temporary files sit next to the destination with an index suffix, for
-                    // example "show.dvr-ms" gives "show_0.dvr-ms". The destination path must
-                    // contain a dot, or Substring throws.
-                    string segmentFileName = destFile.Substring(0, destFile.LastIndexOf('.')) + String.Format("_{0}.dvr-ms", i);
+                    // example "show.dvr-ms" gives "show_0.dvr-ms".
+                    string segmentFileName = Path.ChangeExtension(destFile, null) + String.Format("_{0}.dvr-ms", i);
 
                     // Progress for earlier segments, so the current segment's position is added on
                     // top of it.
@@ -277,7 +275,7 @@ namespace DCut.Core
 
                 for (int i = 0; i < segments.Length; i++)
                 {
-                    string segmentFileName = destFile.Substring(0, destFile.LastIndexOf('.')) + String.Format("_{0}.dvr-ms", i);
+                    string segmentFileName = Path.ChangeExtension(destFile, null) + String.Format("_{0}.dvr-ms", i);
 
                     appendThread = this.StartAppendThread(composerObj, segmentFileName);
 
@@ -308,8 +306,8 @@ namespace DCut.Core
             catch (Exception exception)
             {
                 // Exceptions are stored, not rethrown, because nothing would catch them on this
-                // thread; Stop rethrows them wrapped.
-                this.appendException = exception;
+                // thread; Stop rethrows them wrapped. An abort from Stop is a cancel, not an error.
+                if (!(exception is ThreadAbortException)) this.appendException = exception;
 
                 if (appendThread != null && appendThread.IsAlive) appendThread.Abort();
                 if (composerObj != null)
@@ -366,8 +364,9 @@ namespace DCut.Core
                 // Get the name string and value from the metadata editor file
                 wmHeaderInfo.GetAttributeByIndexEx(wStream, i, pwszName, ref pcbLength, out wmAType, out wLangId, pValue, ref pcbValue);
 
-                // The names are compared exactly, so a name that still ends in the null from its
-                // buffer length would not match and would fall through to the plain copy.
+                // The buffer length counts the name's terminating null, which is dropped so the
+                // names below compare exactly.
+                pwszName = pwszName.TrimEnd('\0');
                 if (pwszName.Equals("WM/MediaOriginalRunTime"))
                 {
                     // If the new name is MediaOriginalRunTime, then set it to the new duration
@@ -413,9 +412,11 @@ namespace DCut.Core
             try
             {
                 // Any COM failure while setting or flushing one attribute is ignored, so a
-                // rejected attribute is skipped and copying carries on. An empty value array
-                // throws IndexOutOfRangeException here, which is not caught.
-                targetFile.SetAttribute(0, attributeName, attributeType, ref attributeValue[0], (ushort)attributeValue.Length);
+                // rejected attribute is skipped and copying carries on. An empty value is passed
+                // by a one-byte array, with its length of 0.
+                ushort attributeLength = (ushort)attributeValue.Length;
+                if (attributeLength == 0) attributeValue = new byte[1];
+                targetFile.SetAttribute(0, attributeName, attributeType, ref attributeValue[0], attributeLength);
                 editor.Flush();
             }
             catch (COMException)
@@ -498,7 +499,7 @@ namespace DCut.Core
             }
             catch (Exception exception)
             {
-                this.appendException = exception;
+                if (!(exception is ThreadAbortException)) this.appendException = exception;
             }
         }
 

@@ -106,7 +106,9 @@ namespace DCut.Core
 
                 newJob.FilePath = inFile;
 
-                //If the profile doesn't exist, we'll use the default profile specified by the config manager.
+                //If there are no profiles, or a profile doesn't exist, we'll use the default profile specified by the config manager.
+                if(newJob.Profiles == null)
+                    newJob.Profiles = new string[] {ConfigurationManager.Instance.GetConfiguration().DefaultProfiles[0] };
                 for(int i = 0; i < newJob.Profiles.Length; i++)
                 {
                     if(!File.Exists(newJob.Profiles[i]))

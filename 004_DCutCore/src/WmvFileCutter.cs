@@ -23,8 +23,8 @@ namespace DCut.Core
 
         #region Fields
         private Configuration config;
-        private bool isRunning = false;
-        private int percentComplete = 0;
+        private volatile bool isRunning = false;
+        private volatile int percentComplete = 0;
         private bool succeeded = false;
 
         private Process process = null;
@@ -153,8 +153,10 @@ namespace DCut.Core
             // Start Process
             ProcessStartInfo processInfo = this.CreateProcessStartInfo(filePath, arguments);
             this.process = Process.Start(processInfo);
-            // Idle priority keeps the cut from competing with playback on the same machine.
-            this.process.PriorityClass = ProcessPriorityClass.Idle;
+            // Idle priority keeps the cut from competing with playback on the same machine; a
+            // process that has already exited needs none.
+            try { this.process.PriorityClass = ProcessPriorityClass.Idle; }
+            catch (InvalidOperationException) { }
 
             isRunning = true;
             percentComplete = 0;
@@ -192,7 +194,7 @@ namespace DCut.Core
             int directoryDelimeterIndex = sourceFilePath.LastIndexOf('\\');
             int dotIndex = sourceFilePath.LastIndexOf('.');
             //Since segments files go in the destination directory..
-            string fileNameWithoutPathOrExtension = sourceFilePath.Substring(directoryDelimeterIndex, dotIndex - directoryDelimeterIndex);
+            string fileNameWithoutPathOrExtension = sourceFilePath.Substring(directoryDelimeterIndex + 1, dotIndex - directoryDelimeterIndex - 1);
             string segmentFile = config.EditedFileDestinationPath + @"\" + fileNameWithoutPathOrExtension + ".segments";
 
             using (TextWriter wr = new StreamWriter(segmentFile, false))
@@ -249,10 +251,12 @@ namespace DCut.Core
                 // Only output with no error markers falls back to the exit code.
                 succeeded = process.ExitCode == 0;
             }
+            process.Dispose();
             // percentComplete jumps from 0 to 100 only at exit; no progress is reported in
-            // between.
-            isRunning = false;
+            // between. It is set before isRunning is cleared, so a caller that sees the cut
+            // finished also sees 100.
             this.percentComplete = 100;
+            isRunning = false;
 
             if (this.config.ShouldDeleteSegmentFile)
             {
