@@ -10,7 +10,7 @@ namespace DCut.Tests
         [Fact]
         public void DvrmsCutJobJoinsTheSegmentsWithTheSourceTitle()
         {
-            string source = Media.Make("cut.dvr-ms", 12, "Cut Show");
+            string source = Media.Make("cut.dvr-ms", 12, "Cut Show", "-metadata WM/WMRVEndTime=123");
             string destination = Install.Dir + "\\Edited\\cut.dvr-ms";
             string leftOver = Install.Dir + "/Temp/" + Guid.NewGuid() + "_old.wmv", kept = Install.Dir + "/Temp/kept.txt";
             File.WriteAllText(leftOver, "");
@@ -20,6 +20,7 @@ namespace DCut.Tests
 
             Assert.InRange(Media.Duration(destination), 6.5, 7.5);
             Assert.Contains("TAG:title=Cut Show", Media.Probe(destination));
+            Assert.DoesNotContain("WMRVEndTime", Media.Probe(destination));
             Assert.Empty(Directory.GetFiles(Install.Dir + "/Temp", "*_?.dvr-ms"));
             Assert.False(File.Exists(leftOver));
             Assert.True(File.Exists(kept));

@@ -16,17 +16,17 @@ namespace DCut.Tests
         public static string DefaultProfile { get { return Install.Dir + "\\DCutDefault.prx"; } }
 
         /// <summary>Makes an ASF file of wmv2 video and wmav2 audio, with a keyframe each second.</summary>
-        public static string Make(string folder, string name, int seconds, string title)
+        public static string Make(string folder, string name, int seconds, string title, string tags = "")
         {
             Directory.CreateDirectory(folder);
-            string arguments = String.Format("-v error -y -f lavfi -i testsrc=duration={0}:size=160x120:rate=10 -f lavfi -i sine=duration={0} -g 10 -c:v wmv2 -c:a wmav2 -metadata title=\"{1}\" -metadata genre=Drama -metadata WM/SubTitle=Pilot -f asf \"{2}\"", seconds, title, Path.Combine(folder, name));
+            string arguments = String.Format("-v error -y -f lavfi -i testsrc=duration={0}:size=160x120:rate=10 -f lavfi -i sine=duration={0} -g 10 -c:v wmv2 -c:a wmav2 -metadata title=\"{1}\" -metadata genre=Drama -metadata WM/SubTitle=Pilot {3} -f asf \"{2}\"", seconds, title, Path.Combine(folder, name), tags);
             Assert0(Install.Run("ffmpeg", arguments));
             return folder + "\\" + name;
         }
 
-        public static string Make(string name, int seconds, string title)
+        public static string Make(string name, int seconds, string title, string tags = "")
         {
-            return Make(Folder, name, seconds, title);
+            return Make(Folder, name, seconds, title, tags);
         }
 
         public static string Unix(string path)
