@@ -63,7 +63,7 @@ namespace DCut.Tests
             try
             {
                 Assert.Equal(0, Install.Run(Path.Combine(Install.Dir, "DCutExample.exe"), "wmv inplace.wmv false 1 3 4 6"));
-                Assert.True(ServiceFixture.WaitFor(() => Media.Duration(source) > 3.5 && Media.Duration(source) < 4.5));
+                Assert.True(ServiceFixture.WaitFor(() => { double seconds = Media.Duration(source); return seconds > 3.5 && seconds < 4.5; }));
             }
             finally
             {

@@ -19,8 +19,9 @@ namespace DCut.Tests
             Assert.Equal(0, Media.Run(Media.Job(source, destination, false, new[] { Media.DefaultProfile }, new Segment(1, 4), new Segment(6, 10))));
 
             Assert.InRange(Media.Duration(destination), 6.5, 7.5);
-            Assert.Contains("TAG:title=Cut Show", Media.Probe(destination));
-            Assert.DoesNotContain("WMRVEndTime", Media.Probe(destination));
+            string tags = Media.Probe(destination);
+            Assert.Contains("TAG:title=Cut Show", tags);
+            Assert.DoesNotContain("WMRVEndTime", tags);
             Assert.Empty(Directory.GetFiles(Install.Dir + "/Temp", "*_?.dvr-ms"));
             Assert.False(File.Exists(leftOver));
             Assert.True(File.Exists(kept));

@@ -83,9 +83,9 @@ namespace DCut.Tests
                 service.SetConfiguration(original);
             }
 
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\Dcut", true))
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(DCut.Core.ConfigurationManager.DCutRegistryLocation, true))
             {
-                key.DeleteValue("TraceLevel");
+                key.DeleteValue(DCut.Core.ConfigurationManager.TraceLevelKey);
                 try
                 {
                     Assert.Equal(0u, DCut.Core.ConfigurationManager.Instance.GetConfiguration().TraceLevel);
@@ -93,7 +93,7 @@ namespace DCut.Tests
                 }
                 finally
                 {
-                    key.SetValue("TraceLevel", 0);
+                    key.SetValue(DCut.Core.ConfigurationManager.TraceLevelKey, 0);
                 }
             }
         }
