@@ -2,7 +2,7 @@
    answering IStreamBufferRecComp and IStreamBufferRecordingAttribute): each append copies a span
    of a source with ffmpeg into a part file beside the target; Close joins the parts into the
    target with the string attributes as its metadata. Its vtables follow
-   004_DCutCore/src/IStreamBufferRecComp.cs and stubs/Sbe.cs. */
+   DCutCore/src/IStreamBufferRecComp.cs and stubs/Sbe.cs. */
 #include "media.h"
 #include <stdio.h>
 #include <stdlib.h>
