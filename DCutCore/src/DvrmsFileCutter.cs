@@ -16,6 +16,10 @@ namespace DCut.Core
     {
         #region Fields
         private int currentPosition;
+        /// <summary>
+        /// Segment durations are summed in whole seconds, the same unit GetCurrentLength reports,
+        /// so the two can be compared.
+        /// </summary>
         private int totalLength;
         /// <summary>
         /// Also serves as the running flag: IsRunning is true only while this thread is alive.
@@ -34,10 +38,6 @@ namespace DCut.Core
         /// </summary>
         private AppendThreadParameters appendThreadParameters = new AppendThreadParameters();
 
-        /// <summary>
-        /// Segment durations are summed in whole seconds, the same unit GetCurrentLength reports,
-        /// so the two can be compared.
-        /// </summary>
         private bool phaseTwo = false;
 
         private string sourceFile = string.Empty;
@@ -370,7 +370,7 @@ namespace DCut.Core
                 if (pwszName.Equals("WM/MediaOriginalRunTime"))
                 {
                     // If the new name is MediaOriginalRunTime, then set it to the new duration
-                    byte[] duration = BitConverter.GetBytes((long)qwDuration);
+                    byte[] duration = BitConverter.GetBytes(qwDuration);
                     SetAttributeAndFlush(targetAttributesFile, pwszName, (STREAMBUFFER_ATTR_DATATYPE)wmAType, duration, wmEditor);
                 }
                 else if (pwszName.Equals("WM/WMRVEncodeTime"))
@@ -378,7 +378,7 @@ namespace DCut.Core
                     ulong encodeTime = BitConverter.ToUInt64(pValue, 0);
                     // The end time is rebuilt as encode start plus the new duration, so it matches
                     // the shorter file.
-                    ulong endTime = encodeTime + (ulong)qwDuration;
+                    ulong endTime = encodeTime + qwDuration;
                     byte[] endTimeConv = BitConverter.GetBytes(endTime);
                     SetAttributeAndFlush(targetAttributesFile, "WM/WMRVEndTime", (STREAMBUFFER_ATTR_DATATYPE)wmAType, endTimeConv, wmEditor);
                 }
