@@ -80,16 +80,16 @@ namespace DCutWorker
 
 		public static void WorkerThreadMethod()
 		{
-			// Create a list of potentially valid extensions for resulting files as things progress along
+			// Create a list of the files made as things progress along, each with the destination it goes to
 			// Id it's zero length, no conversion/translation was performed
 			// The files are a guid for a potential name they could have, plus the extension of the
 			// source file, which can be a suggestion for resulting file type
 			// The value is the path it was originally copied to, so we can use this as a key in the future
 			// to archive files upon success and delete upon failure
-			System.Collections.Specialized.NameValueCollection fileExtensions = new System.Collections.Specialized.NameValueCollection();
+			System.Collections.Specialized.NameValueCollection destinationPaths = new System.Collections.Specialized.NameValueCollection();
 
 			// Add our current file path as the first one we know about
-			fileExtensions[job.SourceFilePath] = job.DestinationFilePath;
+			destinationPaths[job.SourceFilePath] = job.DestinationFilePath;
 
 			DCut.Api.Log.Instance.LogMessage( DCut.Api.LogLevel.Trace, "Begining work for file {0}, Job ID {1}", job.SourceFilePath, job.JobID );
 
@@ -110,7 +110,7 @@ namespace DCutWorker
 
 						DCut.Api.Log.Instance.LogMessage( DCut.Api.LogLevel.Trace, "Performing cutting of job {0}", job.JobID );
 						// Figure out what our source file is from the queue, and jog on
-						string sourcePath = fileExtensions.Keys[0];
+						string sourcePath = destinationPaths.Keys[0];
 						// The -100 start makes the first progress reading trigger a log line.
 						int lastProgress = -100;
 
@@ -199,11 +199,11 @@ namespace DCutWorker
 							File.Delete( sourcePath );
 	
 						// Push the new file into our tracking dictionary
-						fileExtensions[cutPath] = fileExtensions[sourcePath];
+						destinationPaths[cutPath] = destinationPaths[sourcePath];
 						// The tracking collection keeps a single key per file in the chain. Key 0
 						// is always the current working file and its value is the final
 						// destination path.
-						fileExtensions.Remove( sourcePath );
+						destinationPaths.Remove( sourcePath );
 									
 						
 					}
@@ -212,7 +212,7 @@ namespace DCutWorker
 					if( job.CompressFile )
 					{
 						// Figure out what our source file is from the queue, and jog on
-						string sourcePath = fileExtensions.Keys[0];
+						string sourcePath = destinationPaths.Keys[0];
 
 						// Iterate over all our profiles, making a new file for each one
 						foreach( string profile in job.Profiles )
@@ -280,7 +280,7 @@ namespace DCutWorker
 							}
 
 							// Push changes up into our tracking dictionary
-							fileExtensions[compressedPath] = Path.GetDirectoryName( fileExtensions[sourcePath] ) + "\\" + Path.GetFileNameWithoutExtension( fileExtensions[sourcePath] ) + tempFileModifier + Path.GetExtension( fileExtensions[sourcePath] );
+							destinationPaths[compressedPath] = Path.GetDirectoryName( destinationPaths[sourcePath] ) + "\\" + Path.GetFileNameWithoutExtension( destinationPaths[sourcePath] ) + tempFileModifier + Path.GetExtension( destinationPaths[sourcePath] );
 						}
 
 						// Kill old file
@@ -288,7 +288,7 @@ namespace DCutWorker
 							File.Delete( sourcePath );
 
 						// Remove old file from tracking dictionary
-						fileExtensions.Remove( sourcePath );
+						destinationPaths.Remove( sourcePath );
 					}
 
 					// If we've gotten this far then everything was OK
@@ -298,16 +298,16 @@ namespace DCutWorker
 					// key equals its destination, is left in place. An existing file at the
 					// destination is deleted first, because File.Move fails when the target
 					// exists.
-					foreach( string temporaryPath in fileExtensions.Keys )
+					foreach( string temporaryPath in destinationPaths.Keys )
 					{
-						if( fileExtensions[temporaryPath] != temporaryPath )
+						if( destinationPaths[temporaryPath] != temporaryPath )
 						{
 							// Delete output file
-							if( File.Exists( fileExtensions[temporaryPath] ) )
-								File.Delete( fileExtensions[temporaryPath] );
+							if( File.Exists( destinationPaths[temporaryPath] ) )
+								File.Delete( destinationPaths[temporaryPath] );
 
 							// Copy results over saved value
-							File.Move( temporaryPath, fileExtensions[temporaryPath] );
+							File.Move( temporaryPath, destinationPaths[temporaryPath] );
 						}
 					}
 
@@ -324,8 +324,8 @@ namespace DCutWorker
 							files.Add( job.SourceFilePath );
 
 						// Now add all the rest of the files in the list
-						foreach( string temporaryPath in fileExtensions.Keys )
-							files.Add( fileExtensions[temporaryPath] );
+						foreach( string temporaryPath in destinationPaths.Keys )
+							files.Add( destinationPaths[temporaryPath] );
 
 						// Linking needs at least two files. When the source is being deleted and
 						// only one output exists, no link is made.
@@ -407,8 +407,7 @@ namespace DCutWorker
 	
 			try
 			{
-				float usage = cpuCounter.NextValue();
-				return usage;
+				return cpuCounter.NextValue();
 			}
 			catch( InvalidOperationException e )
 			{
