@@ -25,7 +25,7 @@ namespace DCut.Control {
 
         public DCutControl() {
             try {
-                DCut.Api.IDCut myDCut = ServiceProxy.GetService();
+                ServiceProxy.GetService();
                 config = ConfigurationManager.Instance.GetConfiguration();
             } catch (Exception e) {
                 Log.Instance.LogMessage(LogLevel.Critical, "Error encountered while creating DCutControl Instance, Error: {0}", e);
